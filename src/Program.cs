@@ -194,7 +194,7 @@ namespace PrintRelay
                 return w.DownloadData(job.FileUrl);
         }
 
-        public void Ack(Job job, bool ok, string error)
+        public void Ack(Job job, bool ok, string error = null)
         {
             using (var w = Client())
             {
