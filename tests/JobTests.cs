@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -170,14 +172,14 @@ namespace PrintRelay.Tests
                 using (var f = new SettingsForm(new Config()))
                 {
                     f.Show();
-                    var boxes = Controls<System.Windows.Forms.TextBox>(f);
+                    var boxes = Controls<TextBox>(f);
                     boxes[0].Text = h.Stub.Url;
                     boxes[1].Text = Harness.Key;
                     boxes[2].Text = h.Archive;
-                    Controls<System.Windows.Forms.CheckBox>(f)[0].Checked = false;
-                    Controls<System.Windows.Forms.CheckBox>(f)[1].Checked = true;
-                    Controls<System.Windows.Forms.Button>(f).First(b => b.Text == "儲存").PerformClick();
-                    Assert.Equal(System.Windows.Forms.DialogResult.OK, f.DialogResult);
+                    Controls<CheckBox>(f)[0].Checked = false;
+                    Controls<CheckBox>(f)[1].Checked = true;
+                    Controls<Button>(f).First(b => b.Text == "儲存").PerformClick();
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
                     f.Result.Save();
                 }
                 var c = Config.Load();
@@ -189,10 +191,10 @@ namespace PrintRelay.Tests
             }
         }
 
-        static System.Collections.Generic.List<T> Controls<T>(System.Windows.Forms.Control root) where T : System.Windows.Forms.Control
+        static List<T> Controls<T>(Control root) where T : Control
         {
-            var all = new System.Collections.Generic.List<T>();
-            foreach (System.Windows.Forms.Control c in root.Controls)
+            var all = new List<T>();
+            foreach (Control c in root.Controls)
             {
                 if (c is T) all.Add((T)c);
                 all.AddRange(Controls<T>(c));
