@@ -84,8 +84,8 @@ namespace PrintRelay
         void Save(Config old)
         {
             string server = txtServer.Text.Trim(), token = txtToken.Text.Trim();
-            // Only an "http" prefix is checked, so plain http URLs pass despite the message.
-            if (!server.StartsWith("http")) { MessageBox.Show("伺服器網址要以 https:// 開頭"); return; }
+            // Only https is accepted, so the key is never sent over a plain connection.
+            if (!server.StartsWith("https://")) { MessageBox.Show("伺服器網址要以 https:// 開頭"); return; }
             // A length check only; the prefix named in the message is not verified.
             if (token.Length < 20) { MessageBox.Show("請貼上完整的列印端金鑰（pr_ 開頭）"); return; }
             Result = new Config

@@ -173,12 +173,17 @@ namespace PrintRelay.Tests
                 {
                     f.Show();
                     var boxes = Controls<TextBox>(f);
-                    boxes[0].Text = h.Stub.Url;
+                    var save = Controls<Button>(f).First(b => b.Text == "儲存");
+                    // A plain http address is refused with a message and the dialog stays open.
+                    boxes[0].Text = h.Stub.Url.Replace("https://", "http://");
                     boxes[1].Text = Harness.Key;
+                    Assert.True(ClosesMessageBox(save.PerformClick));
+                    Assert.Null(f.Result);
+                    boxes[0].Text = h.Stub.Url;
                     boxes[2].Text = h.Archive;
                     Controls<CheckBox>(f)[0].Checked = false;
                     Controls<CheckBox>(f)[1].Checked = true;
-                    Controls<Button>(f).First(b => b.Text == "儲存").PerformClick();
+                    save.PerformClick();
                     Assert.Equal(DialogResult.OK, f.DialogResult);
                     f.Result.Save();
                 }
@@ -189,6 +194,23 @@ namespace PrintRelay.Tests
                 Config.AutoStart = false;
                 Assert.False(Config.AutoStart);
             }
+        }
+
+        /// Runs act and closes the message box that it shows; false if none was shown.
+        static bool ClosesMessageBox(Action act)
+        {
+            bool shown = false;
+            using (var t = new Timer { Interval = 200 })
+            {
+                t.Tick += (s, e) =>
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                    if (box != null) { shown = true; box.Close(); }
+                };
+                t.Start();
+                act();
+            }
+            return shown;
         }
 
         static List<T> Controls<T>(Control root) where T : Control

@@ -1,5 +1,5 @@
 // STAND-IN for the print relay server, which can't be had here. A small HttpListener server on
-// 127.0.0.1 that serves only what PrintRelay's Api calls: poll, the job's image, and ack.
+// https://127.0.0.1 that serves only what PrintRelay's Api calls: poll, the job's image, and ack.
 // The tenant is unpaid (serviceable false) unless a test's own code sets Paid.
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,14 @@ namespace RelayStub
         public RelayServer(int port, string token)
         {
             this.token = token;
-            Url = "http://127.0.0.1:" + port;
+            Url = "https://127.0.0.1:" + port;
+            // Mono's HttpListener serves a port with {AppData}/.mono/httplistener/{port}.cer and .pvk;
+            // stubs/tls.sh makes the pair in ~/.relay-stub and has Mono trust it.
+            string certs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            Directory.CreateDirectory(certs);
+            foreach (string ext in new[] { ".cer", ".pvk" })
+                File.Copy(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".relay-stub", "relay" + ext),
+                    Path.Combine(certs, port + ext), true);
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
