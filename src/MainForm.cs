@@ -22,6 +22,7 @@ namespace PrintRelay
                         btnFolder = new Button(), btnSettings = new Button(),
                         btnTest = new Button();
         readonly Dictionary<long, ListViewItem> rows = new Dictionary<long, ListViewItem>();
+        readonly HashSet<long> unacked = new HashSet<long>();   // printed, but the ack failed
         int busy;           // polling in flight
         bool paused;
         bool exiting;
@@ -209,6 +210,8 @@ namespace PrintRelay
         /// Jobs: download → archive → print → ack.
         void ProcessJob(Api api, Job job)
         {
+            // A job that printed but whose ack failed comes back; it is only acked, not printed again.
+            if (unacked.Contains(job.Id)) { api.Ack(job, ok: true); unacked.Remove(job.Id); return; }
             UpsertRow(job, "下載中…");
             try
             {
@@ -233,7 +236,7 @@ namespace PrintRelay
             try
             {
                 Printer.PrintImage(job.LocalFile, cfg.Printer, job.TenantSeq + " " + job.Label);
-                api.Ack(job, ok: true);
+                try { api.Ack(job, ok: true); } catch { unacked.Add(job.Id); }
                 printedToday++;
                 // PrintCount comes from the job; a value above zero marks a server-side reprint.
                 UpsertRow(job, job.PrintCount > 0 ? "已重印" : "已列印");
