@@ -34,7 +34,7 @@ namespace PrintRelay
         public MainForm()
         {
             cfg = Config.Load();
-            Text = "速印雲列印端 1.0.0";
+            Text = Program.AppName + " " + Program.Version;
             Width = 860; Height = 540;
             MinimumSize = new Size(560, 360);
             Font = new Font("Microsoft JhengHei UI", 10f);
@@ -79,7 +79,7 @@ namespace PrintRelay
 
             // Tray
             tray.Icon = Icon;
-            tray.Text = "速印雲列印端";
+            tray.Text = Program.AppName;
             tray.Visible = true;
             tray.DoubleClick += (s, e) => ShowWindow();
             var menu = new ContextMenuStrip();
@@ -111,7 +111,7 @@ namespace PrintRelay
                 {
                     e.Cancel = true;
                     Hide();
-                    tray.ShowBalloonTip(PollMs, "速印雲列印端",
+                    tray.ShowBalloonTip(PollMs, Program.AppName,
                         "列印端仍在背景執行，收到單會自動列印。", ToolTipIcon.Info);
                 }
             };
@@ -140,7 +140,7 @@ namespace PrintRelay
 
         void ExitApp()
         {
-            if (MessageBox.Show("結束後就不會自動列印了，確定要結束？", "速印雲列印端",
+            if (MessageBox.Show("結束後就不會自動列印了，確定要結束？", Program.AppName,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             exiting = true;
             tray.Visible = false;
@@ -189,7 +189,7 @@ namespace PrintRelay
             BeginInvoke(new Action(() =>
             {
                 lblTenant.Text = r.TenantCode + "　" + r.TenantName;
-                Text = "速印雲列印端 — " + r.TenantCode;
+                Text = Program.AppName + " — " + r.TenantCode;
             }));
             if (!r.Serviceable)
             {
@@ -315,7 +315,7 @@ namespace PrintRelay
             }
             if (picked.Count == 0)
             {
-                MessageBox.Show("請先在清單點選要重印的單（可按 Ctrl 多選）。", "速印雲列印端");
+                MessageBox.Show("請先在清單點選要重印的單（可按 Ctrl 多選）。", Program.AppName);
                 return;
             }
             foreach (var j in picked)
@@ -342,8 +342,8 @@ namespace PrintRelay
 
         void TestPrint()
         {
-            try { Printer.PrintTestPage(cfg.Printer); MessageBox.Show("測試頁已送到：" + cfg.Printer, "速印雲列印端"); }
-            catch (Exception ex) { MessageBox.Show("列印失敗：" + ex.Message, "速印雲列印端", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            try { Printer.PrintTestPage(cfg.Printer); MessageBox.Show("測試頁已送到：" + cfg.Printer, Program.AppName); }
+            catch (Exception ex) { MessageBox.Show("列印失敗：" + ex.Message, Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
 
         void ShowSettings()
